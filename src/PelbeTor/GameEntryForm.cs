@@ -13,10 +13,11 @@ using System.Windows.Forms;
 namespace PelbeTor {
 internal sealed class GameEntryForm : Form {
     readonly ScenePanel scene;
-    internal readonly TextBox accountBox, passwordBox;
+    internal readonly TextBox accountBox;
+    readonly TextBox passwordBox;
     readonly ComboBox resolutionBox;
     readonly Size[] resolutions;
-    internal readonly Button enterButton;
+    readonly Button enterButton;
     internal readonly Label statusLine;
 
     public GameEntryForm() {
