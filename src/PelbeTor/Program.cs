@@ -88,14 +88,14 @@ static class EndpointTrust {
         }
         if (!authenticated) throw new InvalidOperationException("未核验的入口不能写入信任记录");
         byte[] hash;
-        using (var sha = SHA256.Create()) hash = sha.ComputeHash(der);
+        using (var sha = SHA1.Create()) hash = sha.ComputeHash(der);
         string normal = host;
         const string baseKey = @"Software\Microsoft\Terminal Server Client\Servers\";
         using (var key = Registry.CurrentUser.CreateSubKey(baseKey + normal)) {
             object stored = key.GetValue("CertHash");
             if (stored != null && !(stored is byte[])) throw new InvalidOperationException("此入口的信任记录格式不同，请联系管理员核对");
             var existing = stored as byte[];
-            string existingHash = existing == null ? null : BitConverter.ToString(existing).Replace("-", "");
+            string existingHash = existing == null ? null : Equal(existing, hash) ? certificate : BitConverter.ToString(existing).Replace("-", "");
             if (!CanReplaceCached(host, existingHash, certificate)) throw new InvalidOperationException("此入口的已记住身份不同，请联系管理员核对");
             if (existing == null || !Equal(existing, hash)) {
                 string trustDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),

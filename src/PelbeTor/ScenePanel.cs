@@ -32,7 +32,7 @@ namespace PelbeTor {
         [DllImport("user32.dll")] private static extern bool SetProcessDpiAwarenessContext(IntPtr context);
         [DllImport("user32.dll")] private static extern bool SetProcessDPIAware();
         [DllImport("user32.dll")] private static extern uint GetDpiForWindow(IntPtr window);
-        public static void Enable() { try{SetProcessDpiAwarenessContext(new IntPtr(-4));}catch(EntryPointNotFoundException){SetProcessDPIAware();} }
+        public static void Enable() { try{if(!SetProcessDpiAwarenessContext(new IntPtr(-4)))SetProcessDPIAware();}catch(EntryPointNotFoundException){SetProcessDPIAware();} }
         public static float Scale(Control c){
             try{uint d=GetDpiForWindow(c.Handle); if(d>0)return d/96f;}catch(EntryPointNotFoundException){}
             using(Graphics g=c.CreateGraphics()) return g.DpiX/96f;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
 using Xunit;
@@ -44,6 +45,28 @@ public class EndpointTrustTests {
         Assert.Equal("未核验的入口不能写入信任记录", ex.Message);
         using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Terminal Server Client\Servers\" + pinned.NewHost))
             Assert.Null(key == null ? null : key.GetValue("CertHash"));
+    }
+
+    [Fact]
+    public void RememberStoresTheClientThumbprintOnceAndKeepsIt() {
+        ServerEntry pinned = ServerCatalog.Find("015");
+        string pin = pinned.Certificate, server = @"Software\Microsoft\Terminal Server Client\Servers\" + pinned.NewHost;
+        string history = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZALSAVIK-Redline", "TrustHistory");
+        Directory.CreateDirectory(history);
+        string[] before = Directory.GetFiles(history);
+        Registry.CurrentUser.DeleteSubKeyTree(server, false);
+        pinned.Certificate = Pin;
+        try {
+            EndpointTrust.Remember(pinned.NewHost, pinned.NewPort, Certificate.RawData);
+            EndpointTrust.Remember(pinned.NewHost, pinned.NewPort, Certificate.RawData);
+            using (var key = Registry.CurrentUser.OpenSubKey(server))
+                Assert.Equal(Certificate.GetCertHash(), key.GetValue("CertHash"));
+            Assert.Contains("PreviousSHA256=absent\r\nNewSHA256=" + Pin, File.ReadAllText(Assert.Single(Directory.GetFiles(history).Except(before))));
+        } finally {
+            pinned.Certificate = pin;
+            Registry.CurrentUser.DeleteSubKeyTree(server, false);
+            foreach (string record in Directory.GetFiles(history).Except(before)) File.Delete(record);
+        }
     }
 
     [Fact]
