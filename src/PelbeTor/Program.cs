@@ -89,9 +89,8 @@ static class EndpointTrust {
         if (!authenticated) throw new InvalidOperationException("未核验的入口不能写入信任记录");
         byte[] hash;
         using (var sha = SHA1.Create()) hash = sha.ComputeHash(der);
-        string normal = host;
         const string baseKey = @"Software\Microsoft\Terminal Server Client\Servers\";
-        using (var key = Registry.CurrentUser.CreateSubKey(baseKey + normal)) {
+        using (var key = Registry.CurrentUser.CreateSubKey(baseKey + host)) {
             object stored = key.GetValue("CertHash");
             if (stored != null && !(stored is byte[])) throw new InvalidOperationException("此入口的信任记录格式不同，请联系管理员核对");
             var existing = stored as byte[];
@@ -100,7 +99,7 @@ static class EndpointTrust {
             if (existing == null || !Equal(existing, hash)) {
                 string trustDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "ZALSAVIK-Redline", "TrustHistory");
-                RecordTrust(trustDirectory, normal, port, existingHash, certificate, DateTime.UtcNow);
+                RecordTrust(trustDirectory, host, port, existingHash, certificate, DateTime.UtcNow);
                 key.SetValue("CertHash", hash, RegistryValueKind.Binary);
             }
         }
