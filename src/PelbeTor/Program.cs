@@ -41,8 +41,8 @@ static class EndpointTrust {
             var header = ReadExact(ns, 4);
             int length = header[2] * 256 + header[3];
             if (header[0] != 3 || length < 19 || length > 512) throw new IOException("入口协议不匹配");
-            var leader = ReadExact(ns, length - 4);
-            if (leader[7] != 2 || (leader[11] != 1 && leader[11] != 2)) throw new IOException("入口安全协商失败");
+            var response = ReadExact(ns, length - 4);
+            if (response[7] != 2 || (response[11] != 1 && response[11] != 2)) throw new IOException("入口安全协商失败");
             byte[] der = null;
             using (var ssl = new SslStream(ns, false, (s, cert, chain, errors) => {
                 if (cert == null) return false; der = cert.GetRawCertData(); return Sha256(der) == want;
